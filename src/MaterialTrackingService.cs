@@ -178,18 +178,15 @@ public sealed class MaterialTrackingService : IMaterialTrackingService
             return TrackingGate.Deny("来源或目标位置尚未登记。");
         }
         // The source state is checked before its contents, so a part is never passed on an Unknown
-        // or Exception source. The target state is only checked when the part is still at the
-        // source. When the part already sits at the target, the gate passes whatever the target
-        // state is.
+        // or Exception source. A source without the part is denied, whatever the target holds; the
+        // target state is checked last.
         if (sourceOccupancy.State is OccupancyState.Unknown or OccupancyState.Exception)
         {
             return TrackingGate.Deny("来源位置状态未知或异常，需人工核对。");
         }
         if (!sourceOccupancy.Materials.Contains(material))
         {
-            return targetOccupancy.Materials.Contains(material)
-                ? TrackingGate.Pass()
-                : TrackingGate.Deny($"来源位置无物料 {material}。");
+            return TrackingGate.Deny($"来源位置无物料 {material}。");
         }
         if (targetOccupancy.State is OccupancyState.Unknown or OccupancyState.Exception)
         {
