@@ -229,5 +229,5 @@ public sealed class MaterialTrackingService : IMaterialTrackingService
     }
 
     private static MaterialEvidence Evidence(string operation, MaterialRef material, string source) =>
-        new($"3C.Tracking", string.IsNullOrWhiteSpace(source) ? material.ToString() : source, DateTimeOffset.UtcNow, material.IsEmpty ? operation : $"{operation}:{material}");
+        new("3C.Tracking", string.IsNullOrWhiteSpace(source) ? material.ToString() : source, DateTimeOffset.UtcNow, material.IsEmpty ? operation : $"{operation}:{material}");
 }
