@@ -6,7 +6,7 @@ using SDM.Material.Models;
 namespace Plugin.Industry.Eqp3C.Material;
 
 /// <summary>
-/// 3C/PCB 类设备物料过站能力（发版清单"必备验收项"：工位物料登记/核对/过站状态展示、
+/// 3C/PCB 类设备物料过站能力（工位物料登记/核对/过站状态展示、
 /// 异常工位与取消流程的统一契约）。
 /// </summary>
 /// <remarks>

@@ -11,7 +11,7 @@ using SDM.Plugin.SDK.Registration;
 
 namespace Plugin.Industry.Eqp3C.Material;
 
-/// <summary>3C 物料过站服务（发版必备验收项）。</summary>
+/// <summary>3C 物料过站服务。</summary>
 [Singleton<IMaterialTrackingService>]
 public sealed class MaterialTrackingService : IMaterialTrackingService
 {
